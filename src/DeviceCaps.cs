@@ -194,29 +194,33 @@ namespace BrilaLix.DeviceCaps
             string BrilaLixDriverName = Strings.BrilaLixDriverName;
             try
             {
-                var svcCtl = new ServiceController(BrilaLixDriverName);
-                // The service is stopped and started again so the driver is fresh for the probe.
-                if (svcCtl.Status == ServiceControllerStatus.Running)
+                using (var svcCtl = new ServiceController(BrilaLixDriverName))
                 {
-                    svcCtl.Stop();
-                }
-                if (svcCtl.Status == ServiceControllerStatus.StopPending)
-                {
-                    // There is no timeout here, so this call waits until the stop finishes.
-                    svcCtl.WaitForStatus(ServiceControllerStatus.Stopped);
-                }
-                svcCtl.Start();
-                // Status is cached by ServiceController and has to be refreshed after Start.
-                svcCtl.Refresh();
-                if (svcCtl.Status == ServiceControllerStatus.StartPending)
-                {
-                    // If this 5-second wait times out it throws, and the catch below reports
-                    // failure.
-                    svcCtl.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(5));
-                }
-                if(svcCtl.Status != ServiceControllerStatus.Running)
-                {
-                    return false;
+                    // The service is stopped and started again so the driver is fresh for the probe.
+                    if (svcCtl.Status == ServiceControllerStatus.Running)
+                    {
+                        svcCtl.Stop();
+                        // Status is cached by ServiceController and has to be refreshed after Stop.
+                        svcCtl.Refresh();
+                    }
+                    if (svcCtl.Status == ServiceControllerStatus.StopPending)
+                    {
+                        // There is no timeout here, so this call waits until the stop finishes.
+                        svcCtl.WaitForStatus(ServiceControllerStatus.Stopped);
+                    }
+                    svcCtl.Start();
+                    // Status is cached by ServiceController and has to be refreshed after Start.
+                    svcCtl.Refresh();
+                    if (svcCtl.Status == ServiceControllerStatus.StartPending)
+                    {
+                        // If this 5-second wait times out it throws, and the catch below reports
+                        // failure.
+                        svcCtl.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(5));
+                    }
+                    if(svcCtl.Status != ServiceControllerStatus.Running)
+                    {
+                        return false;
+                    }
                 }
             }
             catch (Exception)
@@ -231,10 +235,12 @@ namespace BrilaLix.DeviceCaps
             string BrilaLixDriverName = Strings.BrilaLixDriverName;
             try
             {
-                var svcCtl = new ServiceController(BrilaLixDriverName);
-                if (svcCtl.Status == ServiceControllerStatus.Running)
+                using (var svcCtl = new ServiceController(BrilaLixDriverName))
                 {
-                    svcCtl.Stop();
+                    if (svcCtl.Status == ServiceControllerStatus.Running)
+                    {
+                        svcCtl.Stop();
+                    }
                 }
             }
             catch (Exception)
