@@ -255,8 +255,8 @@ namespace BrilaLix.DeviceCaps
                 foreach (string arg in args)
                 {
                     // One leading character is dropped, so "-v", "/v" and "-verbose" all enable
-                    // verbose output. Other arguments are ignored.
-                    string opt = arg.Substring(1, arg.Length - 1);
+                    // verbose output. Other arguments, an empty one included, are ignored.
+                    string opt = arg.Length > 0 ? arg.Substring(1, arg.Length - 1) : arg;
                     if (opt.Equals("v") || opt.Equals("verbose"))
                     {
                         debug = true;
