@@ -185,16 +185,14 @@ namespace BrilaLix.DeviceCaps
             if (start == -1)
                 return "";
             int end = machine.IndexOf(endMatch, start + startMatch.Length);
-            var substring = machine.Substring(start, end - start);
-            return substring;
+            return machine.Substring(start, end - start);
         }
 
         private static bool StartVboxDriver()
         {
-            string BrilaLixDriverName = Strings.BrilaLixDriverName;
             try
             {
-                using (var svcCtl = new ServiceController(BrilaLixDriverName))
+                using (var svcCtl = new ServiceController(Strings.BrilaLixDriverName))
                 {
                     // The service is stopped and started again so the driver is fresh for the probe.
                     if (svcCtl.Status == ServiceControllerStatus.Running)
@@ -232,10 +230,9 @@ namespace BrilaLix.DeviceCaps
 
         private static void StopVboxDriver()
         {
-            string BrilaLixDriverName = Strings.BrilaLixDriverName;
             try
             {
-                using (var svcCtl = new ServiceController(BrilaLixDriverName))
+                using (var svcCtl = new ServiceController(Strings.BrilaLixDriverName))
                 {
                     if (svcCtl.Status == ServiceControllerStatus.Running)
                     {
