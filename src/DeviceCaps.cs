@@ -55,7 +55,6 @@ namespace BrilaLix.DeviceCaps
             public string StdOut = "";
             public string StdErr = "";
             public int ExitCode;
-            public CmdRes() {}
         }
         public class SystemStats
         {
@@ -156,7 +155,7 @@ namespace BrilaLix.DeviceCaps
         private static bool IsOS64Bit()
         {
             // A 64-bit process, or a 32-bit process under WOW64, means the OS is 64-bit.
-            if (IntPtr.Size == 8 || (IsWowProcess()))
+            if (IntPtr.Size == 8 || IsWowProcess())
                 return true;
             return false;
         }
